@@ -24,7 +24,7 @@ namespace Melmedex.Tools.RestService
 {
     public class Startup
     {
-        public static bool UseTypeNameHandlingAuto = true;
+        public static bool UseTypeNameHandlingAuto = false;
         public static List<ApiSettings> ApiSettingsList { get; set; } = null;
         public static string BaseUrl { get; set; }
 

@@ -108,6 +108,18 @@ namespace Melmedex.Tools.RestService.Tests
         }
 
         [Fact]
+        public async Task UserApiReadsJsonBodyWithoutClientTypeNames()
+        {
+            var answer = await _host.Program.SendAsync(() => new HttpRequestMessage(HttpMethod.Post, _host.Url + "/Echo")
+            {
+                Content = new StringContent("""{ "$type": "Other.Item, Other", "name": "json", "count": 4 }""", null, "application/json"),
+            });
+
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.Equal("json", (string)JObject.Parse(await answer.Content.ReadAsStringAsync())["name"]);
+        }
+
+        [Fact]
         public async Task CorsAllowsOnlyListedOrigins()
         {
             async Task<string> AllowedOrigin(string origin)
