@@ -40,7 +40,7 @@ namespace Melmedex.Tools.RestService
             bool runConfigurationFound = false;
             bool checkDeps = false;
 
-            AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
+            AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             if (strictAssemblyResolution)
@@ -105,9 +105,8 @@ namespace Melmedex.Tools.RestService
                 EnvironmentFile = envSettingsOverride;
             }
 
-            var regSettingsFile = EnvironmentFile;
             var environmentSettingsPath =
-                ProgramHelper.FindFilePathIfNotRooted(regSettingsFile, "Environment file", allowNonExistent: false, throwException: false);
+                ProgramHelper.FindFilePathIfNotRooted(EnvironmentFile, "Environment file", allowNonExistent: false, throwException: false);
             LogService.Info("Environment File: {0}", environmentSettingsPath);
             // environment variables are processed for later usage in configuration
             ProgramHelper.ReadInEnvironmentFromFile(environmentSettingsPath);
@@ -126,9 +125,7 @@ namespace Melmedex.Tools.RestService
                 // read in service configurations
                 await settings.CreateServicesIfNeededAsync();
 
-                var serviceUrl = settings.Url;
-
-                await Run(filteredArgs.ToArray(), serviceUrl, settings.ApiSettings, settings.RunHost, cancelToken);
+                await Run(filteredArgs.ToArray(), settings.Url, settings.ApiSettings, settings.RunHost, cancelToken);
 
                 ServiceCollection.Instance.Clear();
             }
