@@ -162,9 +162,9 @@ namespace Melmedex.Tools.RestService
             // list assemblies performing routes first
             foreach (var service in ServiceCollection.Instance.GetAllServices())
             {
-                if (service is IMiddlewareProvider)
+                if (service is IMiddlewareProvider middlewareProvider)
                 {
-                    (service as IMiddlewareProvider).UseFirst(app);
+                    middlewareProvider.UseFirst(app);
                 }
             }
 
@@ -185,7 +185,6 @@ namespace Melmedex.Tools.RestService
                 app.UseMiddleware<JwtMiddleware>();
             }
 
-            ApiSettingsRegistry.GetApiSettings("ServiceConfiguration");
             var externalUrisService = ServiceCollection.Instance.GetService<ExternalUrisService>();
             var corsOriginAllowed = externalUrisService.GetAllowedCorsOriginsUris().Select(uri => uri.TrimEnd('/'));
             if(externalUrisService.ForceExternalUriToSsl)
@@ -219,9 +218,9 @@ namespace Melmedex.Tools.RestService
             // list the remaining services for their use()
             foreach (var service in ServiceCollection.Instance.GetAllServices())
             {
-                if (service is IMiddlewareProvider)
+                if (service is IMiddlewareProvider middlewareProvider)
                 {
-                    (service as IMiddlewareProvider).Use(app);
+                    middlewareProvider.Use(app);
                 }
             }
 
