@@ -32,9 +32,7 @@ namespace Melmedex.Tools.RestService
                 return Forbid();
             }
 
-            List<RouteInfo> infoList;
-
-            infoList = _actionDescriptorCollectionProvider.ActionDescriptors.Items
+            var infoList = _actionDescriptorCollectionProvider.ActionDescriptors.Items
                 .Where(ad => ad.AttributeRouteInfo != null)
                 .Select(ad => new RouteInfo()
                 {

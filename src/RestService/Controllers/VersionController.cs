@@ -34,8 +34,8 @@ namespace Melmedex.Tools.RestService
             var services = ServiceCollection.Instance.AllServices;
             foreach(var service in services)
             {
-                var aName = service.Key.Split(',')[0].Split('.').Last();
-                ret += string.Format("{0} ({1})\n", aName, BuildDateAttribute.GetBuildDate(service.Value.GetType()));
+                var serviceName = service.Key.Split(',')[0].Split('.').Last();
+                ret += string.Format("{0} ({1})\n", serviceName, BuildDateAttribute.GetBuildDate(service.Value.GetType()));
             }
             return Ok(ret);
         }
