@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Melmedex.Tools.Common;
 using Microsoft.AspNetCore.Mvc;
